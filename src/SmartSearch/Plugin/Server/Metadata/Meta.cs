@@ -18,6 +18,10 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// specific kind.
         /// </summary>
         VehicleType_Vehicle = 0,
+        /// <summary>
+        /// The same unset value, under the name that the merge and the attribute text test.
+        /// </summary>
+        VehicleType_None = 0,
         VehicleType_Bicycle = 1,
         VehicleType_Motorcycle = 2,
         VehicleType_Scooter = 3,
