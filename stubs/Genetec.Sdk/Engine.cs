@@ -24,7 +24,7 @@ namespace Genetec.Sdk
 
     public enum ReportError { None, TooManyResults }
 
-    public enum Severity { Info, Warning }
+    public enum Severity { Info, Warning, Error }
 
     public interface IEngine
     {

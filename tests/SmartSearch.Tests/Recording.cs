@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Threading.Tasks;
 using Genetec.Sdk;
 using Genetec.Sdk.Queries;
 using HostExample;
@@ -56,7 +57,9 @@ namespace SmartSearch.Tests
             Program.AddCamera(engine, camera, "Torvonix IPC", "Lobby", frames);
             Program.StartPlugin(engine);
             var query = Program.CreateQuery(engine, filter.Serialize(), Start, TimeSpan.FromMinutes(10), new[] { camera });
-            return query.EndQuery(query.BeginQuery(null, null));
+            var pending = query.BeginQuery(null, null);
+            Xunit.Assert.True(((Task)pending).Wait(20000), "the query did not complete");
+            return query.EndQuery(pending);
         }
 
         public static QueryCompletedEventArgs Search(SearchReportFilterData filter, params string[] frames) => Search(filter, Guid.NewGuid(), frames);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows;
 using SmartSearch.Plugin;
 using SmartSearch.Plugin.Server.Metadata;
@@ -88,6 +89,24 @@ namespace SmartSearch.Tests
 
             Assert.Equal(new Rect(0.2, 0.1, 0.4, 0.4), scaled.vehicle.vehicleBox);
             Assert.Equal(Rect.Empty, unscaled.vehicle.vehicleBox);
+        }
+        [Fact]
+        public void NumbersAreReadWithDotsUnderACommaCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var data = Parse("<tt:Transformation><tt:Scale x=\"0.004\" y=\"0.002\"/></tt:Transformation>"
+                                 + $"<tt:Shape>{Box(100, 100, 300, 500)}</tt:Shape><tt:Class><tt:Type Likelihood=\"95.5\">Human</tt:Type></tt:Class><tt:HumanBody/>");
+
+                Assert.Equal(0.955, data.likelihood, 6);
+                Assert.Equal(new Rect(0.2, 0.1, 0.4, 0.4), data.human.humanBox);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 

@@ -91,6 +91,21 @@ namespace SmartSearch.Tests
 
             Assert.Equal(DBNull.Value, without.Data.Rows[0]["Thumbnail"]);
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, with.Data.Rows[0]["Thumbnail"]);
+            var vehicle = Search(new SearchReportFilterData { ObjectType = ObjType.ObjType_Vehicle, Speed = { 0, 0 }, Snapshot = true },
+                                 Frame(0, Object("v0", "<tt:VehicleInfo><tt:Type>Car</tt:Type><tt:Image>BQYH</tt:Image></tt:VehicleInfo>")));
+            Assert.Equal(new byte[] { 5, 6, 7 }, vehicle.Data.Rows[0]["Thumbnail"]);
+        }
+
+        [Fact]
+        public void AFrameOrImageThatCannotBeReadFailsTheQuery()
+        {
+            var filter = new SearchReportFilterData { ObjectType = ObjType.ObjType_Human, Snapshot = true };
+
+            var flippedBox = Search(filter, Frame(0, Object("p0", $"<tt:Shape>{Box(1000, 9000, 3000, 1000)}</tt:Shape><tt:HumanBody/>")));
+            var badImage = Search(filter, Frame(0, Person("p0", image: "not*base64")));
+
+            Assert.Equal((false, Severity.Error), (flippedBox.Successful, flippedBox.Severity));
+            Assert.Equal((false, Severity.Error), (badImage.Successful, badImage.Severity));
         }
 
         [Fact]

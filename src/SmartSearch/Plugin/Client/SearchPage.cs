@@ -50,7 +50,7 @@ namespace SmartSearch.Plugin.Client
             },
             new ReportField
             {
-                Type = ReportFieldType.Text,
+                Type = ReportFieldType.DateTime,
                 Name = "EndTimeStamp",
                 DisplayName = "End Time",
                 InitialWidth = 140

@@ -52,12 +52,11 @@ namespace SmartSearch.Plugin.Client
             cameraList.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
             List<Guid> guids = cameraList.Select(c => c.Guid).ToList();
             DataTable tbl = await Common.Common.GetCameraConfigurations(Workspace.Sdk, guids);
-            foreach (DataRow row in tbl.Rows)
+            foreach (DataRow row in tbl.Rows.Cast<DataRow>().OrderBy(r => guids.IndexOf((Guid)r["Guid"])))
             {
                 Guid guid = (Guid)row["Guid"];
                 // Only cameras whose manufacturer string contains "Torvonix" are offered for area
-                // drawing. Rows are read in the order the table returns them, not in the sorted
-                // order of cameraList.
+                // drawing. Rows are read in the sorted order of cameraList.
                 if (row["Manufacturer"].ToString().Contains("Torvonix"))
                 {
                     Camera camera = Workspace.Sdk.GetEntity(guid) as Camera;
@@ -1140,14 +1139,14 @@ namespace SmartSearch.Plugin.Client
             };
             // The saved rectangle copies the preview's position and size, which ImageMouseMove
             // already clamped to the canvas. A click without a drag leaves Width and Height as
-            // NaN, and that NaN is copied here too.
+            // NaN.
             Canvas.SetLeft(rect, Canvas.GetLeft(_mPreviewRect));
             Canvas.SetTop(rect, Canvas.GetTop(_mPreviewRect));
             rect.Width = _mPreviewRect.Width;
             rect.Height = _mPreviewRect.Height;
-            // If no camera is selected, the new rectangle is discarded, but the drag state and the
-            // mouse capture are still reset.
-            if (CameraList.SelectedIndex < 0 || CameraList.SelectedIndex >= _mCameraList.Count)
+            // If no camera is selected, or there was no drag, the new rectangle is discarded, but
+            // the drag state and the mouse capture are still reset.
+            if (CameraList.SelectedIndex < 0 || CameraList.SelectedIndex >= _mCameraList.Count || double.IsNaN(rect.Width) || double.IsNaN(rect.Height))
             {
                 _mStartPoint = null;
                 _mPreviewRect = null;

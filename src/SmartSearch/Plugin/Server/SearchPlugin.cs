@@ -81,13 +81,22 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
     }
     
     /// <summary>
-    /// Each hit is sent as its own one-row result, always with batch number 1.
+    /// Each hit is sent as its own one-row result, always with batch number 1. A row that cannot
+    /// be filled ends the query as failed.
     /// </summary>
     private async Task DoSearchResult(ReportQueryReceivedEventArgs args, SearchMetadata metadata, bool needSnapshot)
     {
         var dataTable = CreateDataTable();
         DataRow dataRow = dataTable.NewRow();
-        await FillDataRow(dataRow, metadata, needSnapshot);
+        try
+        {
+            await FillDataRow(dataRow, metadata, needSnapshot);
+        }
+        catch (Exception e)
+        {
+            SendQueryCompleted(args, false, ReportError.None, Severity.Error, e.Message);
+            return;
+        }
         dataTable.Rows.Add(dataRow);
 
         var result = new ReportQueryResult(dataTable, dataTable.Rows.Count)
@@ -149,7 +158,7 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
             }
             else
             {
-                byte[] buf = await Common.Common.GetThumbnail(Engine, metadata.sourceId, metadata.triggerTime, 1920);
+                byte[] buf = await Common.Common.GetThumbnail(Engine, metadata.sourceId, triggerTime, 1920);
                 if (buf.Length != 0)
                 {
                     thumbnail = JpegImageCropper.CropImage(buf, metadata.box, 90);
@@ -323,8 +332,8 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
     }
     
     /// <summary>
-    /// Nothing awaits this async void method, so exceptions are swallowed here rather than left to
-    /// escape. The query is registered before searching so that cancellation can find it.
+    /// Nothing awaits this async void method, so an exception is caught here and ends the query as
+    /// failed. The query is registered before searching so that cancellation can find it.
     /// </summary>
     protected override async void OnQueryReceived(ReportQueryReceivedEventArgs args)
     {
@@ -353,8 +362,9 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
 
             await metadataSearch.Search(Engine, args, cancelToken.Token);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            SendQueryCompleted(args, false, ReportError.None, Severity.Error, e.Message);
         }
     }
     
@@ -373,18 +383,16 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
     }
 
     /// <summary>
-    /// Cancels, closes and removes the query. Both completion and cancellation reach here; a second
-    /// call for the same key does nothing.
+    /// Removes, cancels and closes the query. Both completion and cancellation reach here; only the
+    /// call that removes the key goes on, so a second call for the same key does nothing.
     /// </summary>
     private void OnQueryFinished(Guid queryId, int messageId)
     {
         var key = (queryId, messageId);
-        if (_queries.TryGetValue(key, out var queryParams))
+        if (_queries.TryRemove(key, out var queryParams))
         {
             queryParams.cancelToken.Cancel();
             queryParams.metadataSearch.Close();
-            
-            _queries.TryRemove(key, out var _);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Xml;
 
@@ -34,19 +35,16 @@ class BoundBoxHelper
         string attrX = scaleNode.Attributes?.GetNamedItem("x")?.Value;
         string attrY = scaleNode.Attributes?.GetNamedItem("y")?.Value;
 
-        if (attrX != null && double.TryParse(attrX, out _scaleXdb))
+        if (attrX != null && double.TryParse(attrX, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleXdb))
         {
-            _scaleXdb = Math.Abs(_scaleXdb);
+            _scaleXdb = Math.Abs(_scaleXdb) / 2;
         }
 
-        if (attrY != null && double.TryParse(attrY, out _scaleYdb))
+        if (attrY != null && double.TryParse(attrY, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleYdb))
         {
-            _scaleYdb = Math.Abs(_scaleYdb);
+            _scaleYdb = Math.Abs(_scaleYdb) / 2;
         }
 
-        _scaleXdb /= 2;
-        _scaleYdb /= 2;
-        
         // Set whenever a Scale node exists, even if neither attribute was read.
         _scaleAvailable = true;
     }
@@ -71,25 +69,25 @@ class BoundBoxHelper
             string strLeft = boundingBox.Attributes?.GetNamedItem("left")?.Value;
             if (strLeft != null)
             {
-                double.TryParse(strLeft, out left);
+                double.TryParse(strLeft, NumberStyles.Float, CultureInfo.InvariantCulture, out left);
             }
 
             string strTop = boundingBox.Attributes?.GetNamedItem("top")?.Value;
             if (strTop != null)
             {
-                double.TryParse(strTop, out top);
+                double.TryParse(strTop, NumberStyles.Float, CultureInfo.InvariantCulture, out top);
             }
 
             string strRight = boundingBox.Attributes?.GetNamedItem("right")?.Value;
             if (strRight != null)
             {
-                double.TryParse(strRight, out right);
+                double.TryParse(strRight, NumberStyles.Float, CultureInfo.InvariantCulture, out right);
             }
 
             string strBottom = boundingBox.Attributes?.GetNamedItem("bottom")?.Value;
             if (strBottom != null)
             {
-                double.TryParse(strBottom, out bottom);
+                double.TryParse(strBottom, NumberStyles.Float, CultureInfo.InvariantCulture, out bottom);
             }
         }
 

@@ -163,8 +163,8 @@ namespace SmartSearch.Plugin.Server.Metadata
                 dateTime = DateTimeOffset.Parse(utc, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal).UtcDateTime;
             }
 
-            // deviation time
-            string timeDelay = GetSimpleItemValue(frameNode, "DeviationTime", namespaceManager);
+            // deviation time, as the frame's attribute or else as its SimpleItem
+            string timeDelay = frameNode.Attributes?.GetNamedItem("DeviationTime")?.Value ?? GetSimpleItemValue(frameNode, "DeviationTime", namespaceManager);
             uint analyticsTime = 0;
             _ = uint.TryParse(timeDelay, out analyticsTime);
 
@@ -364,8 +364,9 @@ namespace SmartSearch.Plugin.Server.Metadata
             {
                 return likelihood;
             }
-            // TryParse uses the current culture, and a failed parse leaves likelihood at 0.
-            if (double.TryParse(text, out likelihood))
+            // TryParse reads the dot as the decimal point in any culture, and a failed parse leaves
+            // likelihood at 0.
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out likelihood))
             {
                 // Values above 1 are taken as percentages, so 95.69031 becomes 0.9569031. Exactly
                 // 1 is kept as a fraction.
@@ -499,13 +500,9 @@ namespace SmartSearch.Plugin.Server.Metadata
 
             // name-value pair
             XmlNode? dataNode = appearance.SelectSingleNode("./tt:Data", namespaceManager);
-            if(dataNode == null)
-            {
-                // With no Data node this returns early, so the vehicle snapshot below is not read
-                // either.
-                return;
-            }
-            var simpleNodes=  dataNode.SelectNodes("./tt:SimpleItem", namespaceManager);
+            // With no Data node there are no pairs to read, and the vehicle snapshot below is
+            // still read.
+            var simpleNodes=  dataNode?.SelectNodes("./tt:SimpleItem", namespaceManager);
             if(simpleNodes != null)
             {
                 foreach(XmlNode node in simpleNodes)
@@ -569,8 +566,8 @@ namespace SmartSearch.Plugin.Server.Metadata
         }
 
         /// <summary>
-        /// If there is no Clothing node, this returns before the body snapshot is read, so
-        /// humanImage stays empty.
+        /// If there is no Clothing node, the colours are left unchanged and the body snapshot is
+        /// still read.
         /// </summary>
         void ParseHumanBody(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData metadata)
         {
@@ -578,14 +575,13 @@ namespace SmartSearch.Plugin.Server.Metadata
 
             // 解析 着装 颜色
             XmlNode? clothingNode = child.SelectSingleNode("./bd:Clothing", namespaceManager);
-            if (clothingNode == null)
+            if (clothingNode != null)
             {
-                return;
+                // The colour likelihoods are stored as sent, without the /100 scaling that
+                // GetLikelihood applies.
+                ParseBodyColor(clothingNode, namespaceManager, "./bd:Tops", ref metadata.human.topColorLikelihood, ref metadata.human.topColorName);
+                ParseBodyColor(clothingNode, namespaceManager, "./bd:Bottoms", ref metadata.human.bottomColorLikelihood, ref metadata.human.bottomColorName);
             }
-            // The colour likelihoods are stored as sent, without the /100 scaling that
-            // GetLikelihood applies.
-            ParseBodyColor(clothingNode, namespaceManager, "./bd:Tops", ref metadata.human.topColorLikelihood, ref metadata.human.topColorName);
-            ParseBodyColor(clothingNode, namespaceManager, "./bd:Bottoms", ref metadata.human.bottomColorLikelihood, ref metadata.human.bottomColorName);
 
             // snapshot
             var item = GetImageReferenceUrl(child, namespaceManager);
@@ -678,8 +674,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             return new Tuple<string, string>(url, text);
         }
         /// <summary>
-        /// Each element is looked up in the tt namespace first and then in fc. Age Min, however, is
-        /// read only from tt.
+        /// Each element, Age Min included, is looked up in the tt namespace first and then in fc.
         /// </summary>
         void ParseFaceAttributes(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData matadata)
         {
@@ -691,7 +686,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             }
             if(ageNode != null)
             {
-                XmlNode? minNode= ageNode.SelectSingleNode("./tt:Min", namespaceManager);
+                XmlNode? minNode= ageNode.SelectSingleNode("./tt:Min", namespaceManager) ?? ageNode.SelectSingleNode("./fc:Min", namespaceManager);
                 if(minNode != null)
                 {
                     if (IsValid(minNode.InnerText))
@@ -809,7 +804,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             {
                 // A present but unparsable Likelihood resets the value to 0, because TryParse
                 // always writes its out argument.
-                double.TryParse(likelihoodValue, out likelihood);
+                double.TryParse(likelihoodValue, NumberStyles.Float, CultureInfo.InvariantCulture, out likelihood);
             }
             string? nameValue = bodyColorNode.SelectSingleNode("./@ColorName")?.Value;
             if (IsValid(nameValue))

@@ -100,8 +100,17 @@ namespace SmartSearch.Plugin.Server.Metadata
                     if (nowTime - item.Value.updateTime > 3000) {
                         // The entry is removed before filtering, so an object that fails the
                         // filter is gone for good. A later frame with the same guid starts a fresh
-                        // entry.
-                        _searchResults.TryRemove(item.Key, out _);
+                        // entry. DealObjectData merges under the same lock, so the entry is taken
+                        // out only between merges, and is left if a merge refreshed it since the
+                        // test above.
+                        lock (_searchResults)
+                        {
+                            if (nowTime - item.Value.updateTime <= 3000)
+                            {
+                                continue;
+                            }
+                            _searchResults.TryRemove(item.Key, out _);
+                        }
                         if (CheckSearchFilter(item.Value))
                         {
                             await _dealSearchResult(_queryArgs, item.Value, _filterData.Snapshot);
@@ -325,6 +334,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             CustomQuery query = args.Query as CustomQuery;
             if (query == null)
             {
+                _metadataParsing = false;
                 return;
             }
             _filterData = SearchReportFilterData.Deserialize(query.FilterData);
@@ -345,7 +355,7 @@ namespace SmartSearch.Plugin.Server.Metadata
                 }
                 var metadataStreamInfo = camera.MetadataStreams.FirstOrDefault();
                 if (metadataStreamInfo == null) continue;
-                PlaybackStreamReader reader = PlaybackStreamReader.CreateReader(engine, camera.Guid, metadataStreamInfo.StreamId);
+                using PlaybackStreamReader reader = PlaybackStreamReader.CreateReader(engine, camera.Guid, metadataStreamInfo.StreamId);
                 await reader.ConnectAsync(token);
                 // Reading starts at the range start. The loop ends at the first frame after the
                 // range end, or when the stream returns null.
@@ -379,9 +389,11 @@ namespace SmartSearch.Plugin.Server.Metadata
                         break;
                     }
                     List<ObjectData> objectDatas = _metadataParser.ParseMetadata(data);
-                    DealObjectData(objectDatas, dataContent.FrameTime, cameraId);
+                    lock (_searchResults)
+                    {
+                        DealObjectData(objectDatas, dataContent.FrameTime, cameraId);
+                    }
                 }
-                reader.Dispose();
             }
             _metadataParsing = false;
         }
