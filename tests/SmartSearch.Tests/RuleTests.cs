@@ -90,6 +90,7 @@ namespace SmartSearch.Tests
             Assert.Equal(new Rect(0.2, 0.1, 0.4, 0.4), scaled.vehicle.vehicleBox);
             Assert.Equal(Rect.Empty, unscaled.vehicle.vehicleBox);
         }
+
         [Fact]
         public void NumbersAreReadWithDotsUnderACommaCulture()
         {
