@@ -23,7 +23,7 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
     private struct QueryParams
     {
         public MetadataSearch metadataSearch;
-        public CancellationTokenSource cancelToken;
+        public CancellationTokenSource cancelTokenSource;
     }
     
     /// <summary>
@@ -338,11 +338,11 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
     protected override async void OnQueryReceived(ReportQueryReceivedEventArgs args)
     {
         (Guid, int) key = (args.Query.QueryId, args.MessageId);
-        var cancelToken = new CancellationTokenSource();
+        var cancelTokenSource = new CancellationTokenSource();
         var metadataSearch = new MetadataSearch();
         QueryParams queryParams = new QueryParams
         {
-            cancelToken = cancelToken,
+            cancelTokenSource = cancelTokenSource,
             metadataSearch = metadataSearch
         };
         
@@ -360,7 +360,7 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
             metadataSearch.SetTooManyResultsMethod(DoTooManyResult);
             metadataSearch.SetSearchCompletedMethod(DoSearchCompleted);
 
-            await metadataSearch.Search(Engine, args, cancelToken.Token);
+            await metadataSearch.Search(Engine, args, cancelTokenSource.Token);
         }
         catch (Exception e)
         {
@@ -391,7 +391,7 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
         var key = (queryId, messageId);
         if (_queries.TryRemove(key, out var queryParams))
         {
-            queryParams.cancelToken.Cancel();
+            queryParams.cancelTokenSource.Cancel();
             queryParams.metadataSearch.Close();
         }
     }

@@ -44,7 +44,7 @@ namespace SmartSearch.Plugin.Server.Metadata
         private DealTooManyResults _dealTooManyResults;
         private DealSearchCompleted _dealSearchCompleted;
 
-        private CancellationToken _cancellationTokenSource;
+        private CancellationToken _cancellationToken;
         private SearchReportFilterData _filterData;
         private ReportQueryReceivedEventArgs _queryArgs;
         
@@ -87,7 +87,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             // cancellation, and reports completion in every case.
             while ((_metadataParsing || _searchResults.Count != 0) && !_finished && _currentObjectCount < MaxObjectCount)
             {
-                if (_cancellationTokenSource.IsCancellationRequested)
+                if (_cancellationToken.IsCancellationRequested)
                 {
                     break;
                 }
@@ -273,14 +273,14 @@ namespace SmartSearch.Plugin.Server.Metadata
             // Speed holds a mode followed by a threshold. Mode 1 keeps speeds strictly above the
             // threshold, mode 2 keeps speeds strictly below it, and any other mode ignores speed.
             // For example, {1, 60} keeps "80km/h" and drops "60km/h".
-            uint len = _filterData.Speed.First();
+            uint speedMode = _filterData.Speed.First();
             uint speedValue = _filterData.Speed[1];
             // While mode 1 or 2 is active, a speed that does not parse as a whole number once
             // "km/h" is removed makes the object fail.
             try
             {
 
-                switch (len)
+                switch (speedMode)
                 {
                     case 1:  //Greater than
                         if (speedValue >= uint.Parse(vehicleData.speed.Replace("km/h", "")))
@@ -328,7 +328,7 @@ namespace SmartSearch.Plugin.Server.Metadata
         public async Task Search(IEngine engine, ReportQueryReceivedEventArgs args, CancellationToken token)
         {
             _queryArgs = args;
-            _cancellationTokenSource = token;
+            _cancellationToken = token;
             _metadataParsing = true;
             Task.Run(PrepareSearchResultData, token);
             CustomQuery query = args.Query as CustomQuery;
@@ -421,15 +421,15 @@ namespace SmartSearch.Plugin.Server.Metadata
                     // The first frame that carries a plate fixes the trigger time once. After
                     // that, the trigger time moves only when a frame's likelihood beats the stored
                     // one.
-                    bool bestLikelihoods = objectData.vehicle.plateNumber != null && !metadata.setTriggerTime;
-                    if (needUpdateSnapshot || bestLikelihoods)
+                    bool firstPlateFrame = objectData.vehicle.plateNumber != null && !metadata.setTriggerTime;
+                    if (needUpdateSnapshot || firstPlateFrame)
                     {
                         metadata.objData.likelihood = objectData.likelihood;
                         // Trigger time is the frame time minus analyticsTime milliseconds. For
                         // example, a frame at 12:00:05.000 with analyticsTime 300 gives
                         // 12:00:04.700.
                         metadata.triggerTime = dateTime.AddMilliseconds(-objectData.analyticsTime);
-                        if (bestLikelihoods)
+                        if (firstPlateFrame)
                         {
                             metadata.setTriggerTime = true;
                         }
@@ -437,7 +437,7 @@ namespace SmartSearch.Plugin.Server.Metadata
                     Rect rect = ObjectData.GetBoundingBox(objectData);
                     // The box follows the trigger frame, or fills in when no box is stored yet. An
                     // empty box from this frame never replaces a stored one.
-                    if ((needUpdateSnapshot || bestLikelihoods || Rect.Empty == metadata.box)&& Rect.Empty != rect)
+                    if ((needUpdateSnapshot || firstPlateFrame || Rect.Empty == metadata.box)&& Rect.Empty != rect)
                     {
                         metadata.box = rect;
                     }
