@@ -130,12 +130,12 @@ namespace SmartSearch.Plugin.Client
             };
             plateTypeList.PropertyChanged += OnComboboxCheckedChanged;
             PlateType.DataContext = plateTypeList;
-            var brandlist = new CheckedComboBoxViewModel<SimpleItem>
+            var brandList = new CheckedComboBoxViewModel<SimpleItem>
             {
                 ItemsSource = GetVehicleBrandList()
             };
-            brandlist.PropertyChanged += OnComboboxCheckedChanged;
-            VehicleBrand.DataContext = brandlist;
+            brandList.PropertyChanged += OnComboboxCheckedChanged;
+            VehicleBrand.DataContext = brandList;
             var vehicleColorList = new CheckedComboBoxViewModel<SimpleItem>
             {
                 ItemsSource = GetColorList()

@@ -10,8 +10,8 @@ namespace SmartSearch.Plugin.Server.Metadata;
 /// </summary>
 class BoundBoxHelper
 {
-    private double _scaleXdb;
-    private double _scaleYdb;
+    private double _scaleX;
+    private double _scaleY;
     private bool _scaleAvailable;
 
     /// <summary>
@@ -35,14 +35,14 @@ class BoundBoxHelper
         string attrX = scaleNode.Attributes?.GetNamedItem("x")?.Value;
         string attrY = scaleNode.Attributes?.GetNamedItem("y")?.Value;
 
-        if (attrX != null && double.TryParse(attrX, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleXdb))
+        if (attrX != null && double.TryParse(attrX, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleX))
         {
-            _scaleXdb = Math.Abs(_scaleXdb) / 2;
+            _scaleX = Math.Abs(_scaleX) / 2;
         }
 
-        if (attrY != null && double.TryParse(attrY, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleYdb))
+        if (attrY != null && double.TryParse(attrY, NumberStyles.Float, CultureInfo.InvariantCulture, out _scaleY))
         {
-            _scaleYdb = Math.Abs(_scaleYdb) / 2;
+            _scaleY = Math.Abs(_scaleY) / 2;
         }
 
         // Set whenever a Scale node exists, even if neither attribute was read.
@@ -95,10 +95,10 @@ class BoundBoxHelper
         {
             box = new Rect
             {
-                X = left * _scaleXdb,
-                Y = top * _scaleYdb,
-                Width = (right-left) * _scaleXdb,
-                Height = (bottom - top) * _scaleYdb
+                X = left * _scaleX,
+                Y = top * _scaleY,
+                Width = (right-left) * _scaleX,
+                Height = (bottom - top) * _scaleY
             };
         }
 

@@ -317,12 +317,12 @@ namespace SmartSearch.Plugin.Server.Metadata
             {
                 return 0;
             }
-            XmlNodeList? simpleItemNnodes = data.SelectNodes("./tt:SimpleItem", namespaceManager);
-            if (simpleItemNnodes == null)
+            XmlNodeList? simpleItemNodes = data.SelectNodes("./tt:SimpleItem", namespaceManager);
+            if (simpleItemNodes == null)
             {
                 return 0;
             }
-            foreach (XmlNode node in simpleItemNnodes)
+            foreach (XmlNode node in simpleItemNodes)
             {
                 string? value = node.SelectSingleNode("./@Name", namespaceManager)?.Value;
                 if (value == "DeviationTime")
@@ -676,7 +676,7 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// <summary>
         /// Each element, Age Min included, is looked up in the tt namespace first and then in fc.
         /// </summary>
-        void ParseFaceAttributes(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData matadata)
+        void ParseFaceAttributes(XmlNode child, XmlNamespaceManager namespaceManager, ref ObjectData metadata)
         {
             // age
             XmlNode? ageNode = child.SelectSingleNode("./tt:Age", namespaceManager);
@@ -701,23 +701,23 @@ namespace SmartSearch.Plugin.Server.Metadata
                             {
                                 if (value <= 12)
                                 {
-                                    matadata.human.age = "Child";
+                                    metadata.human.age = "Child";
                                 }
                                 else if (value <= 17)
                                 {
-                                    matadata.human.age = "Teenager";
+                                    metadata.human.age = "Teenager";
                                 }
                                 else if (value <= 39)
                                 {
-                                    matadata.human.age = "Adult";
+                                    metadata.human.age = "Adult";
                                 }
                                 else if (value <= 59)
                                 {
-                                    matadata.human.age = "Middle-aged";
+                                    metadata.human.age = "Middle-aged";
                                 }
                                 else
                                 {
-                                    matadata.human.age = "Senior";
+                                    metadata.human.age = "Senior";
                                 }
                             }
                         }
@@ -735,7 +735,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             {
                 if (IsValid(genderNode.InnerText))
                 {
-                    matadata.human.gender = genderNode.InnerText;
+                    metadata.human.gender = genderNode.InnerText;
                 }
             }
 
@@ -749,9 +749,9 @@ namespace SmartSearch.Plugin.Server.Metadata
             {
                 // The local function below reads accessoryNode, so it only runs inside this
                 // branch, where that node is not null.
-                matadata.human.mask = GetValue("Mask");
-                matadata.human.hat = GetValue("Hat");
-                matadata.human.glasses = GetValue("Opticals");
+                metadata.human.mask = GetValue("Mask");
+                metadata.human.hat = GetValue("Hat");
+                metadata.human.glasses = GetValue("Opticals");
 
                 BoolType GetValue(string xpath)
                 {
@@ -793,8 +793,8 @@ namespace SmartSearch.Plugin.Server.Metadata
         /// </summary>
         void ParseBodyColor(XmlNode child, XmlNamespaceManager namespaceManager, string xpath, ref double likelihood, ref string name)
         {
-            XmlNode? topsNode = child.SelectSingleNode(xpath, namespaceManager);
-            XmlNode? bodyColorNode= topsNode?.SelectSingleNode("./tt:Color", namespaceManager)?.SelectSingleNode("./tt:ColorCluster", namespaceManager)?.SelectSingleNode("./tt:Color", namespaceManager);
+            XmlNode? garmentNode = child.SelectSingleNode(xpath, namespaceManager);
+            XmlNode? bodyColorNode= garmentNode?.SelectSingleNode("./tt:Color", namespaceManager)?.SelectSingleNode("./tt:ColorCluster", namespaceManager)?.SelectSingleNode("./tt:Color", namespaceManager);
             if (bodyColorNode == null)
             {
                 return;
