@@ -1071,7 +1071,7 @@ namespace SmartSearch.Plugin.Client
                     ImageTips.Visibility = Visibility.Collapsed;
                 }
             }
-            catch (Exception exception)
+            catch (Exception)
             {
                 ImageTips.Text = "requesting thumbnail failed";
             }

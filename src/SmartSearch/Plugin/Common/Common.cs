@@ -35,8 +35,6 @@ namespace SmartSearch.Plugin.Common
             DataTable results = (await Task.Factory.FromAsync<QueryCompletedEventArgs>(videoThumbnailQuery.BeginQuery, videoThumbnailQuery.EndQuery, null)).Data;
             foreach (DataRow row in results.Rows)
             {
-                DateTime timestamp = (DateTime)row["Timestamp"];
-                DateTime latestFrame = (DateTime)row["LatestFrame"];
                 // Only the first row is used. No rows gives an empty array.
                 return row["Thumbnail"] as byte[];
             }

@@ -52,8 +52,7 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
 
         foreach (var paramsPair in _queries)
         {
-            var queryParams = paramsPair.Value;
-            queryParams.metadataSearch.Close();
+            paramsPair.Value.metadataSearch.Close();
         }
         _queries.Clear();
     }

@@ -58,10 +58,10 @@ class BoundBoxHelper
     {
         Rect box = Rect.Empty;
         
-        double left = -1f;
-        double top = -1f;
-        double right = -1f;
-        double bottom = -1f;
+        double left = -1;
+        double top = -1;
+        double right = -1;
+        double bottom = -1;
 
         XmlNode boundingBox = xmlNode.SelectSingleNode("./tt:BoundingBox", namespaceManager);
         if (boundingBox != null)

@@ -165,8 +165,7 @@ namespace SmartSearch.Plugin.Server.Metadata
 
             // deviation time, as the frame's attribute or else as its SimpleItem
             string timeDelay = frameNode.Attributes?.GetNamedItem("DeviationTime")?.Value ?? GetSimpleItemValue(frameNode, "DeviationTime", namespaceManager);
-            uint analyticsTime = 0;
-            _ = uint.TryParse(timeDelay, out analyticsTime);
+            uint.TryParse(timeDelay, out uint analyticsTime);
 
             // object
             XmlNodeList? childNodes = frameNode.SelectNodes("./tt:Object", namespaceManager);
@@ -332,8 +331,7 @@ namespace SmartSearch.Plugin.Server.Metadata
                     {
                         break;
                     }
-                    uint time = 0;
-                    _ = uint.TryParse(text, out time);
+                    uint.TryParse(text, out uint time);
                     return time;
                 }
             }
@@ -444,9 +442,8 @@ namespace SmartSearch.Plugin.Server.Metadata
             }
 
             // bound
-            Rect box = boxHelper.GetBoundingBox(plateInfo, namespaceManager);
             // The box is always assigned, whatever the helper returns when the plate has no box.
-            metadata.vehicle.plateBox = box;
+            metadata.vehicle.plateBox = boxHelper.GetBoundingBox(plateInfo, namespaceManager);
 
             // snapshot
             var item = GetImageReferenceUrl(plateInfo, namespaceManager);
@@ -495,8 +492,7 @@ namespace SmartSearch.Plugin.Server.Metadata
             }
 
             // bound
-            Rect box = boxHelper.GetBoundingBox(vehicleInfo, namespaceManager);
-            metadata.vehicle.vehicleBox = box;
+            metadata.vehicle.vehicleBox = boxHelper.GetBoundingBox(vehicleInfo, namespaceManager);
 
             // name-value pair
             XmlNode? dataNode = appearance.SelectSingleNode("./tt:Data", namespaceManager);

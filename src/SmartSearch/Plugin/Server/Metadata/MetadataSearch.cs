@@ -344,8 +344,7 @@ namespace SmartSearch.Plugin.Server.Metadata
                 {
                     break;
                 }
-                Entity entity = engine.GetEntity(cameraId, true);
-                Camera camera = entity as Camera;
+                Camera camera = engine.GetEntity(cameraId, true) as Camera;
                 if (camera == null) continue;
                 // Only cameras whose configured manufacturer matches are read; all others are
                 // skipped without notice.
@@ -465,7 +464,7 @@ namespace SmartSearch.Plugin.Server.Metadata
                 {
                     // The newest centre goes first. NaN centres are skipped so they never reach
                     // the area test.
-                    metadata.pathPoints.Insert(0, GetRectCenter(objectData));
+                    metadata.pathPoints.Insert(0, rectCenter);
                 }
                 _searchResults[objectData.guid] = metadata;
             }

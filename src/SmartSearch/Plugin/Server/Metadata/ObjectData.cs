@@ -44,73 +44,71 @@ public class ObjectData
     /// </summary>
     public static ObjectData operator +(ObjectData pre, ObjectData next)
     {
-        ObjectData preData = pre;
-
-        preData.objType = next.objType;
-        SetValue(ref preData.vehicle.plateNumber, next.vehicle.plateNumber);
+        pre.objType = next.objType;
+        SetValue(ref pre.vehicle.plateNumber, next.vehicle.plateNumber);
         if (next.vehicle.plateType != PlateType.PlateType_None)
         {
-            preData.vehicle.plateType = next.vehicle.plateType;
+            pre.vehicle.plateType = next.vehicle.plateType;
         }
-        SetValue(ref preData.vehicle.countryCode, next.vehicle.countryCode);
-        SetValue(ref preData.vehicle.plateColor, next.vehicle.plateColor);
-        SetValue(ref preData.vehicle.plateImageUrl, next.vehicle.plateImageUrl);
-        SetValue(ref preData.vehicle.plateImage, next.vehicle.plateImage);
-        SetValue(ref preData.vehicle.region, next.vehicle.region);
-        SetValue(ref preData.vehicle.brand, next.vehicle.brand);
-        SetValue(ref preData.vehicle.vehicleColor, next.vehicle.vehicleColor);
+        SetValue(ref pre.vehicle.countryCode, next.vehicle.countryCode);
+        SetValue(ref pre.vehicle.plateColor, next.vehicle.plateColor);
+        SetValue(ref pre.vehicle.plateImageUrl, next.vehicle.plateImageUrl);
+        SetValue(ref pre.vehicle.plateImage, next.vehicle.plateImage);
+        SetValue(ref pre.vehicle.region, next.vehicle.region);
+        SetValue(ref pre.vehicle.brand, next.vehicle.brand);
+        SetValue(ref pre.vehicle.vehicleColor, next.vehicle.vehicleColor);
         if (next.vehicle.vehicleType != VehicleType.VehicleType_None)
         {
-            preData.vehicle.vehicleType = next.vehicle.vehicleType;
+            pre.vehicle.vehicleType = next.vehicle.vehicleType;
         }
         if (next.vehicle.direction != VehicleDirection.VehicleDirection_None)
         {
-            preData.vehicle.direction = next.vehicle.direction;
+            pre.vehicle.direction = next.vehicle.direction;
         }
-        SetValue(ref preData.vehicle.speed, next.vehicle.speed);
-        SetValue(ref preData.vehicle.vehicleImageUrl, next.vehicle.vehicleImageUrl);
-        SetValue(ref preData.vehicle.vehicleImage, next.vehicle.vehicleImage);
+        SetValue(ref pre.vehicle.speed, next.vehicle.speed);
+        SetValue(ref pre.vehicle.vehicleImageUrl, next.vehicle.vehicleImageUrl);
+        SetValue(ref pre.vehicle.vehicleImage, next.vehicle.vehicleImage);
         
         // Unlike SetValue, any non-null age overwrites, even an empty one or "-".
         if (next.human.age != null)
         {
-            preData.human.age = next.human.age;
+            pre.human.age = next.human.age;
         }
-        SetValue(ref preData.human.gender, next.human.gender);
+        SetValue(ref pre.human.gender, next.human.gender);
         if (next.human.mask != BoolType.BoolType_None)
         {
-            preData.human.mask = next.human.mask;
+            pre.human.mask = next.human.mask;
         }
         if (next.human.hat != BoolType.BoolType_None)
         {
-            preData.human.hat = next.human.hat;
+            pre.human.hat = next.human.hat;
         }
         if (next.human.glasses != BoolType.BoolType_None)
         {
-            preData.human.glasses = next.human.glasses;
+            pre.human.glasses = next.human.glasses;
         }
-        SetValue(ref preData.human.faceImageUrl, next.human.faceImageUrl);
-        SetValue(ref preData.human.faceImage, next.human.faceImage);
+        SetValue(ref pre.human.faceImageUrl, next.human.faceImageUrl);
+        SetValue(ref pre.human.faceImage, next.human.faceImage);
         
         // Keeps the colour with the higher likelihood, and ties keep the earlier one: 0.6 "red"
         // followed by 0.4 "blue" stays red.
-        if (next.human.topColorLikelihood > preData.human.topColorLikelihood)
+        if (next.human.topColorLikelihood > pre.human.topColorLikelihood)
         {
-            preData.human.topColorLikelihood = next.human.topColorLikelihood;
-            preData.human.topColorName = next.human.topColorName;
+            pre.human.topColorLikelihood = next.human.topColorLikelihood;
+            pre.human.topColorName = next.human.topColorName;
         }
-        if (next.human.bottomColorLikelihood > preData.human.bottomColorLikelihood)
+        if (next.human.bottomColorLikelihood > pre.human.bottomColorLikelihood)
         {
-            preData.human.bottomColorLikelihood = next.human.bottomColorLikelihood;
-            preData.human.bottomColorName = next.human.bottomColorName;
+            pre.human.bottomColorLikelihood = next.human.bottomColorLikelihood;
+            pre.human.bottomColorName = next.human.bottomColorName;
         }
         
-        SetValue(ref preData.human.humanImageUrl, next.human.humanImageUrl);
-        SetValue(ref preData.human.humanImage, next.human.humanImage);
-        SetValue(ref preData.imageUrl, next.imageUrl);
-        SetValue(ref preData.image, next.image);
+        SetValue(ref pre.human.humanImageUrl, next.human.humanImageUrl);
+        SetValue(ref pre.human.humanImage, next.human.humanImage);
+        SetValue(ref pre.imageUrl, next.imageUrl);
+        SetValue(ref pre.image, next.image);
 
-        return preData;
+        return pre;
     }
     
     /// <summary>
