@@ -29,7 +29,7 @@ namespace SmartSearch.Plugin.Client
                 // IsSource marks this column as the row's source entity, which ties each result to
                 // its camera.
                 Type = ReportFieldType.Guid,
-                Name = "SourceId",
+                Name = SearchColumnName.SourceId,
                 DisplayName = "Camera",
                 IsSource = true,
                 InitialWidth = 220
@@ -37,35 +37,35 @@ namespace SmartSearch.Plugin.Client
             new ReportField
             {
                 Type = ReportFieldType.DateTime,
-                Name = "StartTimeStamp",
+                Name = SearchColumnName.StartTimestamp,
                 DisplayName = "Start Time",
                 InitialWidth = 140
             },
             new ReportField
             {
                 Type = ReportFieldType.DateTime,
-                Name = "EventTimestamp",
+                Name = SearchColumnName.EventTimestamp,
                 DisplayName = "Event Time",
                 InitialWidth = 140
             },
             new ReportField
             {
                 Type = ReportFieldType.DateTime,
-                Name = "EndTimeStamp",
+                Name = SearchColumnName.EndTimestamp,
                 DisplayName = "End Time",
                 InitialWidth = 140
             },
             new ReportField
             {
                 Type = ReportFieldType.Text,
-                Name = "Attribute",
+                Name = SearchColumnName.Attribute,
                 DisplayName = "Attribute",
                 InitialWidth = 200
             },
             new ReportField
             {
                 Type = ReportFieldType.Image,
-                Name = "Thumbnail",
+                Name = SearchColumnName.Thumbnail,
                 DisplayName = "Thumbnail",
                 ImageMaxHeight = 160,
                 ImageMaxWidth = 90,

@@ -119,14 +119,14 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
         {
             Columns =
             {
-                { "SourceId", typeof(Guid) },
-                { "StartTimeStamp", typeof(DateTime) },
-                { "EndTimeStamp", typeof(DateTime) },
-                { "Attribute", typeof(string) },
-                { "EventTimestamp", typeof(DateTime) }
+                { SearchColumnName.SourceId, typeof(Guid) },
+                { SearchColumnName.StartTimestamp, typeof(DateTime) },
+                { SearchColumnName.EndTimestamp, typeof(DateTime) },
+                { SearchColumnName.Attribute, typeof(string) },
+                { SearchColumnName.EventTimestamp, typeof(DateTime) }
             }
         };
-        DataColumn thumbnail = dataTable.Columns.Add("Thumbnail", typeof(byte[]));
+        DataColumn thumbnail = dataTable.Columns.Add(SearchColumnName.Thumbnail, typeof(byte[]));
         thumbnail.AllowDBNull = true;
         return dataTable;
     }
@@ -139,11 +139,11 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
             ? metadata.beginTime
             : metadata.triggerTime;
         
-        row["SourceId"] = metadata.sourceId;
-        row["StartTimeStamp"] = metadata.beginTime;
-        row["EventTimestamp"] = triggerTime;
-        row["EndTimeStamp"] = metadata.endTime;
-        row["Attribute"] = GetAttributeDesc(metadata);
+        row[SearchColumnName.SourceId] = metadata.sourceId;
+        row[SearchColumnName.StartTimestamp] = metadata.beginTime;
+        row[SearchColumnName.EventTimestamp] = triggerTime;
+        row[SearchColumnName.EndTimestamp] = metadata.endTime;
+        row[SearchColumnName.Attribute] = GetAttributeDesc(metadata);
         if (needSnapshot)
         {
             // Stays empty when no image is found or the crop fails.
@@ -164,7 +164,7 @@ public class SearchPlugin : Genetec.Sdk.Plugin.Plugin
                 }
             }
             
-            row["Thumbnail"] = thumbnail;
+            row[SearchColumnName.Thumbnail] = thumbnail;
         }
     }
 
