@@ -1,12 +1,9 @@
-using SmartSearch.Plugin.Server.Metadata;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Xml;
-using static System.Net.Mime.MediaTypeNames;
-using static SmartSearch.Plugin.Server.Metadata.MetadataParser;
 
 namespace SmartSearch.Plugin.Server.Metadata
 {
