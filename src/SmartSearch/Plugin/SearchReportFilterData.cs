@@ -25,7 +25,7 @@ public class SearchReportFilterData
             return new SearchReportFilterData();
         }
         using var stream = new MemoryStream(Encoding.UTF8.GetBytes(value));
-        return (SearchReportFilterData)SSerializer.ReadObject(stream);
+        return (SearchReportFilterData)Serializer.ReadObject(stream);
     }
 
     public string Serialize()
@@ -36,7 +36,7 @@ public class SearchReportFilterData
         return Encoding.UTF8.GetString(stream.ToArray());
     }
 
-    private static readonly DataContractJsonSerializer SSerializer = new(typeof(SearchReportFilterData));
+    private static readonly DataContractJsonSerializer Serializer = new(typeof(SearchReportFilterData));
 
     public ObjType ObjectType;
     public Dictionary<Guid, List<Rect>> Areas = new Dictionary<Guid, List<Rect>>();
